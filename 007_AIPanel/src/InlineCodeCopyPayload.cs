@@ -1,0 +1,12 @@
+namespace AIPanel
+{
+    internal sealed class InlineCodeCopyPayload
+    {
+        public InlineCodeCopyPayload(string text)
+        {
+            Text = text ?? string.Empty;
+        }
+
+        public string Text { get; }
+    }
+}
