@@ -191,7 +191,7 @@ public class Repl
             view.CloseModal(picker);
             completion.TrySetResult(ToolApproval.Deny);
         };
-        view.ShowModal(picker, restoreFocusOnClose: true);
+        view.ShowModal(picker, requestAttention: true);
 
         // Cancelling ct faults the approval as cancelled. The finally block still closes the
         // picker and restores the counter and title.
@@ -583,7 +583,7 @@ public class Repl
         {
             if (TerminalTheme.TrySetBackgroundColor(response))
                 view.Tui.RefreshTheme();
-        }, onFlush: input.Flush);
+        }, partialExpired: input.Flush);
         while (!ct.IsCancellationRequested)
         {
             try
@@ -659,7 +659,7 @@ public class Repl
             view.CloseModal(picker);
             SelectModel(view, model);
         };
-        view.ShowModal(picker, restoreFocusOnClose: false);
+        view.ShowModal(picker, requestAttention: false);
 
         // Slow/unreachable hosted or self-hosted endpoints must never freeze the REPL. Populate
         // the already-open picker in the background; the editor remains usable immediately.
@@ -915,7 +915,7 @@ public class Repl
             SelectReasoningEffort(view, current, option == DefaultReasoningOption ? null : option);
             view.AddBlank();
         };
-        view.ShowModal(picker, restoreFocusOnClose: false);
+        view.ShowModal(picker, requestAttention: false);
     }
 
     private static bool IsCurrentReasoningOption(ModelInfo model, string option) =>
@@ -1147,7 +1147,7 @@ public class Repl
                 view.AddBlank();
             }
         };
-        view.ShowModal(picker, restoreFocusOnClose: false);
+        view.ShowModal(picker, requestAttention: false);
     }
 
     private void ListSessions(ReplView view, string query = "")
@@ -1185,7 +1185,7 @@ public class Repl
             view.CloseModal(picker);
             LoadSession(session.Id, view);
         };
-        view.ShowModal(picker, restoreFocusOnClose: false);
+        view.ShowModal(picker, requestAttention: false);
     }
 
     private void DeleteSessionFromPicker(ReplView view, Picker<SessionSummary> picker, List<SessionSummary> sessions, SessionSummary session)
@@ -1615,7 +1615,7 @@ public class Repl
         var startSlot = new Container();
         view.AddTo(startGroup.Content, startSlot);
         var scriptContent = TryComposeScriptCall(name, argumentsJson, view, startGroup.Content, startSlot);
-        var spinner = new Spinner(view.RequestRender, color: "\x1b[36m");
+        var spinner = new Spinner(view.RequestRender, style: "\x1b[36m");
         spinner.FrameChanged += frame => startGroup.SpinnerFrame = frame;
         spinner.Start();
         view.RequestRender();
@@ -2025,7 +2025,7 @@ public class Repl
         var picker = CreateSignInPicker(providerName, view.Height);
         picker.Selected += signIn => { view.CloseModal(picker); completion.TrySetResult(signIn); };
         picker.Cancelled += () => { view.CloseModal(picker); completion.TrySetResult(false); };
-        view.ShowModal(picker, restoreFocusOnClose: true);
+        view.ShowModal(picker, requestAttention: true);
         using var registration = ct.Register(() => completion.TrySetCanceled(ct));
         // This blocks the calling thread until the user chooses, and cancellation counts as
         // declining.

@@ -63,7 +63,7 @@ internal static class AnnotatedSettingsUiModel
     public static AnnotatedSettingsDocument Open(AnnotatedSettingsGroup group)
     {
         var settings = GetCurrent(group);
-        return new AnnotatedSettingsDocument(group, settings, containerInstance: null, itemAnchor: null);
+        return new AnnotatedSettingsDocument(group, settings, target: null, item: null);
     }
 
     public static bool IsList(AnnotatedSettingsGroup group)

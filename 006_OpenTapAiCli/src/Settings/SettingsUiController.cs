@@ -94,8 +94,8 @@ internal sealed class SettingsUiController
     {
         return groups.Select(g => new Tui.Components.PickerItem<AnnotatedSettingsGroup>(
             g,
-            SearchText: g.SearchText,
-            RenderRow: (group, _) => RenderSettingsPickerRow(group)));
+            searchText: g.SearchText,
+            render: (group, _) => RenderSettingsPickerRow(group)));
     }
 
     private static string RenderSettingsPickerRow(AnnotatedSettingsGroup group)
@@ -169,8 +169,8 @@ internal sealed class SettingsUiController
 
         // "add" ignores the highlighted row, so it is hidden from rows; "remove" needs a row, so
         // it is shown per row.
-        picker.AddAction(Tui.Components.PickerAction<AnnotatedSettingsItem>.Control('o', "add", "add", showInRow: false));
-        picker.AddAction(Tui.Components.PickerAction<AnnotatedSettingsItem>.Control('r', "remove", "remove", showInRow: true));
+        picker.AddAction(Tui.Components.PickerAction<AnnotatedSettingsItem>.Control('o', "add", "add", requiresSelection: false));
+        picker.AddAction(Tui.Components.PickerAction<AnnotatedSettingsItem>.Control('r', "remove", "remove", requiresSelection: true));
         picker.Cancelled += () =>
         {
             view.CloseModal(picker);
@@ -268,8 +268,8 @@ internal sealed class SettingsUiController
     {
         return types.Select(t => new Tui.Components.PickerItem<AnnotatedSettingsItemType>(
             t,
-            SearchText: t.SearchText,
-            RenderRow: (type, _) => RenderSettingsItemTypePickerRow(type)));
+            searchText: t.SearchText,
+            render: (type, _) => RenderSettingsItemTypePickerRow(type)));
     }
 
     private static string RenderSettingsItemTypePickerRow(AnnotatedSettingsItemType type)
@@ -320,8 +320,8 @@ internal sealed class SettingsUiController
     {
         return items.Select(i => new Tui.Components.PickerItem<AnnotatedSettingsItem>(
             i,
-            SearchText: i.SearchText,
-            RenderRow: (item, _) => RenderSettingsItemPickerRow(item)));
+            searchText: i.SearchText,
+            render: (item, _) => RenderSettingsItemPickerRow(item)));
     }
 
     private static string RenderSettingsItemPickerRow(AnnotatedSettingsItem item)

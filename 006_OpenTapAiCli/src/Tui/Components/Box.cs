@@ -250,7 +250,7 @@ public class Box : IComponent
             int titleWidth = TextMeasure.VisibleWidth(titleText);
             if (titleWidth > contentWidth)
             {
-                titleText = TextMeasure.TruncateToWidth(titleText, contentWidth, ellipsis: false);
+                titleText = TextMeasure.TruncateToWidth(titleText, contentWidth);
                 titleWidth = TextMeasure.VisibleWidth(titleText);
             }
             // One dash normally comes before the title. It is dropped when the title fills the
@@ -346,6 +346,6 @@ public class Box : IComponent
         // at the end so colours do not spill.
         return TextMeasure.VisibleWidth(line) <= width
             ? line
-            : TextMeasure.TruncateToWidth(line, width, reset: true);
+            : TextMeasure.TruncateToWidth(line, width);
     }
 }

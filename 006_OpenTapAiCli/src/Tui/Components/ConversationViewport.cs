@@ -258,7 +258,7 @@ public sealed class ConversationViewport : IComponent
                 string background = _follow
                     ? "Live · /keys for scroll & fold shortcuts"
                     : $"History {_top + 1}–{Math.Min(_total, _top + _pageSize)}/{_total} · /keys for shortcuts";
-                visible.Add("\x1b[2m" + TextMeasure.TruncateToWidth(background, width, reset: true) + "\x1b[0m");
+                visible.Add("\x1b[2m" + TextMeasure.TruncateToWidth(background, width) + "\x1b[0m");
             }
             visible.AddRange(modal);
             visible.AddRange(footer);

@@ -200,7 +200,7 @@ public class Editor : IComponent, IFocusable, IInputHandler
         // One column is kept free at the right edge. The prompt is truncated to one less again so
         // at least one input column remains.
         var inputWidth = Math.Max(1, width - 1);
-        var prompt = TextMeasure.TruncateToWidth(TextMeasure.ExpandTabs(Prompt), inputWidth - 1, ellipsis: true, pad: true);
+        var prompt = TextMeasure.TruncateToWidth(TextMeasure.ExpandTabs(Prompt), inputWidth - 1);
         var promptWidth = TextMeasure.VisibleWidth(prompt);
         var indent = new string(' ', promptWidth);
         var lines = TextMeasure.WrapTextWithAnsi(content, inputWidth - promptWidth)
@@ -279,8 +279,8 @@ public class Editor : IComponent, IFocusable, IInputHandler
                     // shows the unframed active suggestion. The left and right edges keep the
                     // panel surface.
                     var rows = framed[^1];
-                    var left = TextMeasure.TruncateToWidth(rows, start, ellipsis: true, pad: true);
-                    var right = TextMeasure.TruncateToWidth(rows, Math.Max(0, width - start - len), ellipsis: true, pad: true);
+                    var left = TextMeasure.TruncateToWidth(rows, start);
+                    var right = TextMeasure.TruncateToWidth(rows, Math.Max(0, width - start - len));
                     var active = left + lines[inputRows][start..] + right;
                     lines = [.. framed[..^1], active, lines[inputRows + 1]];
                 }
@@ -384,7 +384,7 @@ public class Editor : IComponent, IFocusable, IInputHandler
         }
         // When the label is truncated, characters under the ellipsis are never highlighted.
         var prefixLength = TextMeasure.VisibleWidth(label) > width
-            ? TextMeasure.TruncateToWidth(label, width - 1, ellipsis: true, pad: true).Length
+            ? TextMeasure.TruncateToWidth(label, width - 1).Length
             : label.Length;
         var fitted = FitCompletionLabel(label, width);
         var value = new StringBuilder();
@@ -405,7 +405,7 @@ public class Editor : IComponent, IFocusable, IInputHandler
     {
         if (width <= 0) return "";
         if (TextMeasure.VisibleWidth(label) > width)
-            label = TextMeasure.TruncateToWidth(label, width - 1, ellipsis: true, pad: true) + "…";
+            label = TextMeasure.TruncateToWidth(label, width - 1) + "…";
         return TextMeasure.FitToWidth(label, width);
     }
     bool MoveCompletion(int delta)

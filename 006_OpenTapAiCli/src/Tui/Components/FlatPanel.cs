@@ -89,7 +89,7 @@ public sealed class FlatPanel : IComponent
                 // spaces before the width is measured.
                 titleLine = TextMeasure.ExpandTabs(titleLine.ReplaceLineEndings(" "));
                 if (TextMeasure.VisibleWidth(titleLine) > contentWidth)
-                    titleLine = TextMeasure.TruncateToWidth(titleLine, contentWidth - 1, keepAnsi: true) + "…\u001B[0m";
+                    titleLine = TextMeasure.TruncateToWidth(titleLine, contentWidth - 1) + "…\u001B[0m";
                 rows.Add(FrameLine(titleLine, contentWidth, width, style));
             }
         }
@@ -135,7 +135,7 @@ public sealed class FlatPanel : IComponent
         sb.Append(style.BackgroundSgr);
         AppendSpaces(sb, Math.Max(0, PaddingX));
         var body = TextMeasure.VisibleWidth(content) > contentWidth
-            ? TextMeasure.TruncateToWidth(content, contentWidth, keepAnsi: true, pad: true)
+            ? TextMeasure.TruncateToWidth(content, contentWidth)
             : content;
         // Styled spans inside the body end with a full reset, which would also clear the panel
         // tint. Putting the background back after each reset keeps the row tinted to its right
@@ -147,7 +147,7 @@ public sealed class FlatPanel : IComponent
         AppendSpaces(sb, Math.Max(0, contentWidth - TextMeasure.VisibleWidth(body)));
         AppendSpaces(sb, Math.Max(0, PaddingX));
         sb.Append("\u001B[0m");
-        // Truncation with pad: true leaves the row at exactly the panel width when padding would
+        // Truncation (a straddling wide character becomes a space) leaves the row at exactly the panel width when padding would
         // overflow it.
         return GuardWidth(sb.ToString(), width);
     }
@@ -183,7 +183,7 @@ public sealed class FlatPanel : IComponent
     }
 
     private static string GuardWidth(string line, int width)
-        => TextMeasure.VisibleWidth(line) > width ? TextMeasure.TruncateToWidth(line, width, keepAnsi: true, pad: true) : line;
+        => TextMeasure.VisibleWidth(line) > width ? TextMeasure.TruncateToWidth(line, width) : line;
 
     private readonly record struct PanelKey(int Width, string? Prefix, string? Suffix, bool Expanded, string? TitleIcon,
         string? Title, string? Subtitle, string TitleSgr, string SubtitleSgr, FlatPanelStyle Style, int PaddingX,

@@ -8,7 +8,9 @@ public enum FlatPanelVariant
     PanelSelected,
     PanelMuted,
     PanelCode,
-    UserMessage
+    UserMessage,
+    NonCollapsibleBox,
+    SubtleBackground
 }
 
 public interface ICollapsiblePanel : IComponent

@@ -238,7 +238,7 @@ public class Markdown : IComponent
             // Match every direct-to-console line emitter: a component that emits a
             // wide line must never exceed the terminal width.
             output.Add(TextMeasure.VisibleWidth(line) > width
-                ? TextMeasure.TruncateToWidth(line, width, wholeLine: true, ellipsis: true)
+                ? TextMeasure.TruncateToWidth(line, width)
                 : line);
         }
     }

@@ -36,6 +36,7 @@ public sealed class Picker<T> : IComponent, IFocusable, IInputHandler, IHeightAw
     }
 
     public string Title { get; set; }
+    public string? Subtitle { get; set; }
     public string LoadingText { get; set; } = "Loading…";
     public string EmptyText { get; set; } = "No results";
     public string ErrorText { get; set; } = "";
@@ -196,7 +197,7 @@ public sealed class Picker<T> : IComponent, IFocusable, IInputHandler, IHeightAw
                 var aligned = AlignTabbedRows(raw.Select(r => r.Text).ToArray(), rowWidth);
                 for (int i = 0; i < raw.Count; i++) body.Add(raw[i].Prefix + aligned[i]);
             }
-            var panel = new FlatPanel { Variant = FlatPanelVariant.Panel, Title = Title, Subtitle = status, PaddingX = 1, PaddingY = 0 };
+            var panel = new FlatPanel { Variant = FlatPanelVariant.Panel, Title = Title, Subtitle = Subtitle ?? status, PaddingX = 1, PaddingY = 0 };
             panel.Add(new StaticLines(body));
             _cached = panel.Render(width);
             _cachedWidth = width;
