@@ -63,3 +63,15 @@ public class LayoutAttribute : Attribute
     public int RowHeight { get; }
     public int MaxRowHeight { get; }
 }
+
+/// <summary>Marks a property as an output value.</summary>
+[AttributeUsage(AttributeTargets.Property)]
+public class OutputAttribute : Attribute { }
+
+/// <summary>Marks a property that cannot be swept.</summary>
+[AttributeUsage(AttributeTargets.Property)]
+public class UnsweepableAttribute : Attribute { }
+
+/// <summary>Marks a property that cannot be parameterized.</summary>
+[AttributeUsage(AttributeTargets.Property)]
+public class UnparameterizableAttribute : Attribute { }

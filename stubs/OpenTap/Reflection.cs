@@ -106,6 +106,9 @@ public class TypeData : ITypeData
 
     public object CreateInstance(object[] arguments) => Activator.CreateInstance(Type, arguments)!;
 
+    /// <summary>The .NET type behind this type data.</summary>
+    public Type Load() => Type;
+
     public IEnumerable<IMemberData> GetMembers() => Type.GetProperties(BindingFlags.Public | BindingFlags.Instance)
         .Where(p => p.GetIndexParameters().Length == 0)
         .GroupBy(p => p.Name).Select(g => g.First()) // a `new` property hides the base one
