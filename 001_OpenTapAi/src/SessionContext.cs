@@ -3,7 +3,7 @@ using System.Collections.Generic;
 using OpenTap.Ai.Models;
 using OpenTap.Ai.Tools;
 
-namespace OpenTap.Ai;
+namespace OpenTap.Ai.Models;
 
 /// <summary>Shared context objects owned by a session and its sub-agents.</summary>
 public sealed class SessionContext : IDisposable

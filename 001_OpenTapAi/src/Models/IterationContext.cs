@@ -1,5 +1,3 @@
-using OpenTap.Ai.Mcp;
-
 namespace OpenTap.Ai.Models;
 
 /// <summary>

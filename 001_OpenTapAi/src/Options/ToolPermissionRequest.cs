@@ -1,7 +1,13 @@
-namespace OpenTap.Ai.Options;
+namespace OpenTap.Ai.Models;
 
 public record ToolPermissionRequest(string Key, string Description)
 {
+    /// <summary>The first line of the description, as a prompt's heading.</summary>
+    public string Title => Description.Split('\n')[0];
+
+    /// <summary>The rest of the description (the target and scope), or null when it has one line.</summary>
+    public string? Subtitle => Description.IndexOf('\n') is var i and >= 0 ? Description[(i + 1)..].Trim() : null;
+
     /// <summary>
     /// Key identifies the permission being asked for; Description is the prompt text shown to the
     /// user.
@@ -20,7 +26,7 @@ public record ToolPermissionRequest(string Key, string Description)
     {
         ToolPermissionLevel.None or ToolPermissionLevel.Read => "read",
         ToolPermissionLevel.Write => "write",
-        ToolPermissionLevel.Execute => "execute",
+        ToolPermissionLevel.Execute or ToolPermissionLevel.AlwaysAsk => "execute",
         _ => throw new ArgumentOutOfRangeException(nameof(permissionLevel))
     };
 }

@@ -35,9 +35,9 @@ public sealed class ResolvedTool
     }
 
     /// <summary>
-    /// Init-only properties set after construction override the attribute-derived values.
+    /// Properties set after construction override the attribute-derived values.
     /// </summary>
-    public double Order { get; init; } = -10000;
+    public double Order { get; set; } = -10000;
     public bool IsContextFree { get; init; }
     public string? ResourcePathArgument { get; init; }
     public ITypeData OriginType { get; }

@@ -9,7 +9,6 @@ using System.Security;
 using System.Text;
 using System.Text.Json;
 using System.Text.Json.Serialization;
-using OpenTap.Ai.CodeGeneration;
 using OpenTap.Ai.Models;
 using OpenTap.Ai.Providers.Anthropic;
 using OpenTap.Ai.Providers.OpenAI;
@@ -575,10 +574,10 @@ public partial class KeysightInternalModelProvider : ModelProvider, ISignInModel
         var token = await GetAccessTokenAsync(ct).ConfigureAwait(false);
         // Any model not starting with "gpt-" goes to the Anthropic-style client.
         if (IsResponses(request.Model))
-            await foreach (var ev in client.StreamResponseAsync(CreateOpenAIRequest(request, token), ct).ConfigureAwait(false))
+            await foreach (var ev in client.StreamAsync(CreateOpenAIRequest(request, token), ct).ConfigureAwait(false))
                 yield return ev;
         else
-            await foreach (var ev in anthropicClient.StreamResponseAsync(CreateAnthropicRequest(request, token), ct).ConfigureAwait(false))
+            await foreach (var ev in anthropicClient.StreamAsync(CreateAnthropicRequest(request, token), ct).ConfigureAwait(false))
                 yield return ev;
     }
 
