@@ -195,7 +195,7 @@ static class XmlSettingsSerializer
         return Convert.ChangeType(text, type, CultureInfo.InvariantCulture);
     }
 
-    static Type? FindType(string fullName) =>
-        (TypeData.GetTypeData(fullName) as TypeData)?.Type
+    static Type? FindType(string fullName) => Type.GetType(fullName)
+        ?? (TypeData.GetTypeData(fullName) as TypeData)?.Type
         ?? AppDomain.CurrentDomain.GetAssemblies().Select(a => a.GetType(fullName)).FirstOrDefault(t => t != null);
 }
