@@ -7,7 +7,7 @@ namespace OpenTap.Ai.Tools;
 /// <summary>Provides the OpenTAP package-management tool instructions and installed-package inventory.</summary>
 [Display("Package Management Skill", "Describes OpenTAP package-management tools and the currently installed packages.", null, -10000)]
 [ContextFree]
-public sealed class PackageManagementSkillProvider : ISkillProvider
+public sealed class PackageManagementSkillProvider : ISkillProvider, IResourceProvider
 {
     /// <summary>
     /// The skill is served only at this exact address; ReadAsync rejects any other URI, compared
