@@ -26,7 +26,9 @@ public class PackageListAction : LockingPackageAction
     {
         var installed = installation.GetPackages();
         var packages = (Installed ? installed : installed.Concat(FromRepositories(Repository)))
-            .OrderByDescending(p => p.Version).Where(p => VersionMatches(p.Version, Version));
+            .OrderByDescending(p => p.Version)
+            // Installed packages are listed whatever their version unless a selector is given.
+            .Where(p => string.IsNullOrEmpty(Version) && installed.Contains(p) || VersionMatches(p.Version, Version));
         // Without a name, each package is listed once at its newest version; with one, all its versions.
         packages = string.IsNullOrEmpty(Name)
             ? packages.DistinctBy(p => p.Name.ToUpperInvariant())
@@ -65,7 +67,7 @@ public class PackageShowAction : LockingPackageAction
     {
         var installed = installation.FindPackage(File.Exists(Name) ? PackageDef.FromPackage(Name).Name : Name);
         var package = File.Exists(Name) ? PackageDef.FromPackage(Name)
-            : installed != null && VersionMatches(installed.Version, Version) ? installed
+            : installed != null && (string.IsNullOrEmpty(Version) || VersionMatches(installed.Version, Version)) ? installed
             : FromRepositories(Repository).FirstOrDefault(p => SameName(p, Name) && VersionMatches(p.Version, Version))
             ?? throw new InvalidOperationException($"Package '{Name}' was not found.");
         log.Info($"Name: {package.Name}");
