@@ -34,13 +34,11 @@ public static class AnnotationArgumentBinder
 
         foreach (JsonProperty argument in arguments.EnumerateObject())
         {
-            // Unknown argument names, and members whose type is not a plain reflected type, are
-            // skipped silently rather than reported.
-            if (!inputs.TryGetValue(argument.Name, out var input) ||
-                (input.Data.TypeDescriptor as TypeData)?.Type is not Type type)
-            {
+            if (!inputs.TryGetValue(argument.Name, out var input))
+                return $"Error: unknown argument '{argument.Name}'";
+            // Members whose type is not a plain reflected type are skipped silently.
+            if ((input.Data.TypeDescriptor as TypeData)?.Type is not Type type)
                 continue;
-            }
             try
             {
                 object? value = Convert(argument.Value, type);
