@@ -1,4 +1,6 @@
 using System.Diagnostics;
+using System.Reflection;
+using System.Runtime.Versioning;
 using System.Text;
 using OpenTap.Ai.Models;
 
@@ -33,6 +35,10 @@ public abstract class ShellTool : ITextTool
 
     public ToolPermissionLevel PermissionLevel => ToolPermissionLevel.Execute;
     public bool AdvertiseAlways => true;
+
+    /// <summary>Offered only on the platforms the tool's [SupportedOSPlatform] attributes name.</summary>
+    public bool IsAvailable(IterationContext context) =>
+        GetType().GetCustomAttributes<SupportedOSPlatformAttribute>().Any(platform => OperatingSystem.IsOSPlatform(platform.PlatformName));
 
     public ToolPermissionRequest GetApprovalRequest(ToolCallContext context) =>
         new("execute_" + context.ToolName, $"Allow tool '{context.ToolName}' to execute:\n{Command}");

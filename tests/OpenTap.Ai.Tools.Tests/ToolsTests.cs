@@ -87,15 +87,19 @@ public class ToolsTests : IDisposable
     }
 
     [Fact]
-    public async Task FileSkillsAreListedInTheSystemPrompt()
+    public async Task FileSkillsAreListedInTheSystemPromptAndShellToolsFollowThePlatform()
     {
         var skill = Directory.CreateDirectory(Path.Combine(dir, ".opentap", "Skills", "demo")).FullName;
         File.WriteAllText(Path.Combine(skill, "SKILL.md"), "---\nname: demo-skill\ndescription: Does demo things.\n---\nBody");
         using var session = new AgentSession(new ModelInfo(new SilentProvider(), new ModelDefinition("m")), new SessionContext(dir));
-        var prompt = (await session.PromptAsync("hi", CancellationToken.None)).SystemPrompt;
+        var iteration = await session.PromptAsync("hi", CancellationToken.None);
+        var prompt = iteration.SystemPrompt;
         Assert.Contains("demo-skill", prompt);
         Assert.Contains("Does demo things.", prompt);
         Assert.Contains("opentap-package://management/SKILL.md", prompt);
+        // Shell tools are offered on the platforms they name only.
+        Assert.Contains(iteration.Tools, tool => tool.Name == "bash");
+        Assert.DoesNotContain(iteration.Tools, tool => tool.Name == "powershell");
     }
 
     class SilentProvider : ModelProvider
