@@ -79,15 +79,22 @@ public static class PluginManager
 
     static ITypeDataSearcher[] CreateSearchers() => installedTypes.Value
         .Where(t => typeof(ITypeDataSearcher).IsAssignableFrom(t) && TypeData.FromType(t).CanCreateInstance)
-        .Select(t =>
-        {
-            var searcher = (ITypeDataSearcher)Activator.CreateInstance(t)!;
-            searcher.Search();
-            return searcher;
-        }).ToArray();
+        .Select(t => (ITypeDataSearcher)Activator.CreateInstance(t)!).ToArray();
 
-    internal static IEnumerable<ITypeData> AllTypes() =>
-        installedTypes.Value.Select(TypeData.FromType).Concat(searchers.Value.SelectMany(s => s.Types));
+    static int searched;
+
+    internal static IEnumerable<ITypeData> AllTypes()
+    {
+        var all = searchers.Value;
+        // Searched once, outside the Lazy, so that a searcher may itself look up types while it searches.
+        if (Interlocked.Exchange(ref searched, 1) == 0)
+            foreach (var searcher in all)
+            {
+                try { searcher.Search(); }
+                catch (Exception ex) { Log.CreateSource("PluginManager").Warning("Type search by {0} failed: {1}", searcher.GetType().Name, ex.Message); }
+            }
+        return installedTypes.Value.Select(TypeData.FromType).Concat(all.SelectMany(s => s.Types));
+    }
 }
 
 public class TypeData : ITypeData
