@@ -1,7 +1,7 @@
-using System.Runtime.CompilerServices;
 using System.Text.Json;
 using OpenTap.Ai.Sessions;
 using OpenTap.Ai.Tools;
+using OpenTap.Ai.Tools.Tests;
 
 namespace OpenTap.Ai.Scripting.Tests;
 
@@ -54,16 +54,5 @@ public class ScriptingTests : IDisposable
         var catalog = new ToolCatalog();
         await catalog.GatherAsync([new ReflectionToolProvider()], new IterationContext([], [], session), CancellationToken.None);
         Assert.Contains(catalog.AvailableTools, tool => tool.Name == "compiled_hello");
-    }
-
-    class SilentProvider : ModelProvider
-    {
-        public override ModelDefinition[] AvailableModels { get; set; } = [];
-
-        public override async IAsyncEnumerable<StreamEvent> StreamResponseAsync(ModelRequest request, [EnumeratorCancellation] CancellationToken ct)
-        {
-            await Task.CompletedTask;
-            yield return new StreamEvent.Done("end_turn");
-        }
     }
 }

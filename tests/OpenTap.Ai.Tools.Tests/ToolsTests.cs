@@ -1,6 +1,5 @@
 using System.Diagnostics;
 using System.IO.Compression;
-using System.Runtime.CompilerServices;
 using System.Text.Json;
 using OpenTap.Ai.Sessions;
 
@@ -100,17 +99,5 @@ public class ToolsTests : IDisposable
         // Shell tools are offered on the platforms they name only.
         Assert.Contains(iteration.Tools, tool => tool.Name == "bash");
         Assert.DoesNotContain(iteration.Tools, tool => tool.Name == "powershell");
-    }
-
-    class SilentProvider : ModelProvider
-    {
-        public override ModelDefinition[] AvailableModels { get; set; } = [];
-
-        public override async IAsyncEnumerable<StreamEvent> StreamResponseAsync(ModelRequest request, [EnumeratorCancellation] CancellationToken ct)
-        {
-            await Task.CompletedTask;
-            yield return new StreamEvent.TextDelta("ok");
-            yield return new StreamEvent.Done("end_turn");
-        }
     }
 }
