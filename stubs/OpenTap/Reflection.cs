@@ -2,6 +2,8 @@
 using System.Collections;
 using System.Collections.Concurrent;
 using System.Reflection;
+using System.Reflection.Metadata;
+using System.Reflection.PortableExecutable;
 
 namespace OpenTap;
 
@@ -62,11 +64,11 @@ public static class PluginManager
         {
             try
             {
+                if (!ReferencesOpenTap(file)) continue;
                 var name = AssemblyName.GetAssemblyName(file);
                 var asm = AppDomain.CurrentDomain.GetAssemblies().FirstOrDefault(a => AssemblyName.ReferenceMatchesDefinition(a.GetName(), name))
                     ?? Assembly.LoadFrom(file);
-                if (!assemblies.Contains(asm) && asm.GetReferencedAssemblies().Any(r => r.Name == "OpenTap"))
-                    assemblies.Add(asm);
+                if (!assemblies.Contains(asm)) assemblies.Add(asm);
             }
             catch (Exception) { } // native or unloadable files are not plug-in assemblies
         }
@@ -75,6 +77,15 @@ public static class PluginManager
             try { return a.GetTypes(); }
             catch (ReflectionTypeLoadException ex) { return ex.Types.OfType<Type>().ToArray(); }
         }).ToArray();
+    }
+
+    // Read from the file's metadata, so that assemblies that can't hold plug-ins are never loaded.
+    static bool ReferencesOpenTap(string file)
+    {
+        using var pe = new PEReader(File.OpenRead(file));
+        if (!pe.HasMetadata) return false;
+        var md = pe.GetMetadataReader();
+        return md.AssemblyReferences.Any(h => md.GetString(md.GetAssemblyReference(h).Name) == "OpenTap");
     }
 
     static ITypeDataSearcher[] CreateSearchers() => installedTypes.Value
