@@ -1,13 +1,11 @@
 using System.ComponentModel;
 using System.Net.Http;
-using OpenTap.Ai.Agents;
 using OpenTap.Ai.Cli.Tui;
 using OpenTap.Ai.Mcp;
 using OpenTap.Ai.Models;
 using OpenTap.Ai.Providers.Keysight;
 using OpenTap.Ai.Settings;
 using OpenTap.Ai.Sessions;
-using OpenTap.Ai.Tools.Core;
 using OpenTap.Cli;
 
 namespace OpenTap.Ai.Cli;

@@ -1,5 +1,4 @@
 using OpenTap.Ai.Models;
-using OpenTap.Ai.Tools.Core;
 
 namespace OpenTap.Ai.Cli;
 

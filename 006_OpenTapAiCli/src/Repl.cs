@@ -16,7 +16,6 @@ using EditorSubmit = OpenTap.Ai.Cli.Tui.Components.EditorSubmit;
 using KeyBinding = OpenTap.Ai.Cli.Tui.KeyBinding;
 using CliSettings = OpenTap.Ai.Cli.Tui.CliSettings;
 using System.Diagnostics;
-using OpenTap.Ai.Cli.Resources;
 using System.Net.Http;
 using OpenTap.Ai.Cli.Completion;
 

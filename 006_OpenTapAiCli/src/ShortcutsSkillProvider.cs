@@ -12,9 +12,26 @@ namespace OpenTap.Ai.Cli;
 /// </summary>
 [Display("keyboard-shortcuts",
     "Dynamic skill describing the user's configured TUI keyboard shortcuts")]
-public class ShortcutsSkillProvider
+public class ShortcutsSkillProvider : ISkillProvider, IResourceProvider
 {
     private const string Location = "skill://keyboard-shortcuts/SKILL.md";
+
+    public string Scheme => "skill";
+
+    public IReadOnlyList<SkillInfo> GetSkills(IterationContext context) => [.. GetAvailableSkills(context)];
+
+    public bool RequiresApproval(Uri uri, ToolCallContext context) => false;
+
+    public ToolPermissionRequest GetApprovalRequest(Uri uri, ToolCallContext context)
+        => ToolPermissionRequest.ForProvider("skill", "keyboard-shortcuts", ToolPermissionLevel.Read);
+
+    public async Task<IReadOnlyList<ResourceContent>> ReadAsync(Uri uri, IterationContext context, CancellationToken ct)
+    {
+        var chunks = StreamSkillContentAsync(uri.AbsoluteUri, ct) ?? throw new ToolException($"Skill '{uri}' was not found.");
+        var text = new StringBuilder();
+        await foreach (var chunk in chunks) text.Append(chunk);
+        return [new TextResourceContent(uri.AbsoluteUri, text.ToString(), "text/markdown")];
+    }
 
     public IEnumerable<SkillInfo> GetAvailableSkills(IterationContext iteration)
     {

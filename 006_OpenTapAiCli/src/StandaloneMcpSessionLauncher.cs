@@ -28,6 +28,6 @@ public class StandaloneMcpSessionLauncher : IMcpSessionLauncher
         // The session context lives for the whole host run and is disposed when RunAsync returns
         // or throws.
         using var sessionContext = new SessionContext(WorkingDirectory);
-        await McpHost.RunAsync(Name, sessionContext, ct, servePrompts: true);
+        await McpHost.RunAsync(Name, sessionContext, ct, contextFreeHost: true);
     }
 }

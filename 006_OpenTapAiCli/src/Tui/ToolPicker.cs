@@ -1,6 +1,5 @@
 using OpenTap.Ai.Mcp;
 using OpenTap.Ai.Models;
-using OpenTap.Ai.Cli.Tui.Commands;
 using OpenTap.Ai.Cli.Tui.Components;
 using OpenTap.Package;
 
