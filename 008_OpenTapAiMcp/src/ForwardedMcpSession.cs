@@ -7,6 +7,7 @@ using System.Threading.Tasks;
 using ModelContextProtocol.Client;
 using ModelContextProtocol.Protocol;
 using OpenTap.Ai.Models;
+using McpResource = ModelContextProtocol.Protocol.Resource;
 
 namespace OpenTap.Ai.Mcp;
 
@@ -15,15 +16,15 @@ internal sealed class ForwardedMcpSession(
     McpSessionRegistry registry,
     string name,
     IReadOnlyList<Tool> tools,
-    Func<CancellationToken, Task<ForwardedMcpSession.Connection>> launch,
+    Func<CancellationToken, Task<ForwardedMcpSession.Connection>>? launch,
     ForwardedMcpSession.Connection? attached,
     Func<int, Session, CancellationToken, Task<ForwardedMcpSession.Connection>> connect,
     CancellationToken lifetime,
-    IList<Resource>? resources = null) : IAsyncDisposable
+    IList<McpResource>? resources = null) : IAsyncDisposable
 {
     private readonly Lock lockObj = new();
     private IReadOnlyList<Tool>? tools = tools;
-    private IList<Resource> resources = resources ?? [];
+    private IList<McpResource> resources = resources ?? [];
     /// <summary>
     /// An attached connection starts out already resolved, so the first call neither attaches nor
     /// launches again.
@@ -73,7 +74,7 @@ internal sealed class ForwardedMcpSession(
         {
             try
             {
-                var result = (await current.Result.Client.ListToolsAsync(null, ct))
+                var result = (await current.Result.Client.ListToolsAsync(cancellationToken: ct))
                     .Select(tool => tool.ProtocolTool).ToList();
                 using (lockObj.EnterScope()) this.tools = result;
             }
@@ -136,7 +137,7 @@ internal sealed class ForwardedMcpSession(
                 // asked.
                 var result = client.ServerCapabilities.Resources is null
                     ? []
-                    : (await client.ListResourcesAsync(ct)).Select(resource => resource.ProtocolResource).ToList();
+                    : (await client.ListResourcesAsync(cancellationToken: ct)).Select(resource => resource.ProtocolResource).ToList();
                 using (lockObj.EnterScope()) this.resources = result;
             }
             catch (Exception) when (!ct.IsCancellationRequested && IsGone(current.Result.Pid))
@@ -147,7 +148,7 @@ internal sealed class ForwardedMcpSession(
     }
 
     public Task<ReadResourceResult> ReadResourceAsync(string uri, CancellationToken ct) =>
-        ForwardResourceAsync(async (client, token) => await client.ReadResourceAsync(uri, token), ct);
+        ForwardResourceAsync(async (client, token) => await client.ReadResourceAsync(uri, cancellationToken: token), ct);
 
     private async Task<T> ForwardResourceAsync<T>(Func<McpClient, CancellationToken, Task<T>> request, CancellationToken ct)
     {

@@ -196,7 +196,7 @@ public static class McpHost
                     }
 
                     context.Response.ContentType = "text/event-stream";
-                    var accepted = await transport.HandlePostRequest(
+                    var accepted = await transport.HandlePostRequestAsync(
                         message,
                         context.Response.OutputStream,
                         cancellationToken);

@@ -8,7 +8,7 @@ namespace OpenTap.Ai.Mcp;
 /// <summary>
 /// Lists all running OpenTAP sessions that have MCP servers installed.
 /// </summary>
-[Display("list", "List running MCP sessions.", Group = "mcp", Order = -10000)]
+[Display("list", "List running MCP sessions.", Group: "mcp", Order: -10000)]
 public class McpListAction : ICliAction
 {
     static readonly TraceSource log = Log.CreateSource(nameof(McpListAction));

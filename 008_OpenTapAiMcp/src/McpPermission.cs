@@ -16,7 +16,7 @@ internal static class McpPermission
             ToolPermissionRequest.ForProvider($"read_mcp: {serverName}", serverName, permissionLevel),
         ToolPermissionLevel.Write => ToolPermissionRequest.ForProvider($"write_mcp: {serverName}",
             serverName, permissionLevel),
-        ToolPermissionLevel.Execute => ToolPermissionRequest.ForProvider($"execute_mcp: {serverName}",
+        ToolPermissionLevel.Execute or ToolPermissionLevel.AlwaysAsk => ToolPermissionRequest.ForProvider($"execute_mcp: {serverName}",
             serverName, permissionLevel),
         _ => throw new ArgumentOutOfRangeException(nameof(permissionLevel))
     };

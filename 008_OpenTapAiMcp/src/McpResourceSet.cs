@@ -7,6 +7,7 @@ using ModelContextProtocol;
 using ModelContextProtocol.Protocol;
 using OpenTap;
 using OpenTap.Ai.Models;
+using McpResource = ModelContextProtocol.Protocol.Resource;
 
 namespace OpenTap.Ai.Mcp;
 
@@ -18,7 +19,7 @@ internal static class McpResourceSet
         IterationContext context,
         CancellationToken ct)
     {
-        List<Resource> resources = [];
+        List<McpResource> resources = [];
         HashSet<string> seen = new(StringComparer.Ordinal);
         foreach (var provider in context.ResourceProviders)
         {
@@ -35,7 +36,7 @@ internal static class McpResourceSet
                     {
                         continue;
                     }
-                    resources.Add(new Resource
+                    resources.Add(new McpResource
                     {
                         Uri = info.Uri,
                         Name = info.Name,
@@ -63,15 +64,15 @@ internal static class McpResourceSet
     {
         ct.ThrowIfCancellationRequested();
         if (!Uri.TryCreate(path, UriKind.Absolute, out var uri))
-            throw new McpException("An absolute resource URI is required.", McpErrorCode.InvalidParams);
+            throw new McpProtocolException("An absolute resource URI is required.", McpErrorCode.InvalidParams);
 
         List<IResourceProvider> providers = [.. context.ResourceProviders
             .Where(provider => provider.Scheme.Equals(uri.Scheme, StringComparison.OrdinalIgnoreCase))];
         if (providers.Count == 0)
-            throw new McpException("Resource not found: " + path, McpErrorCode.ResourceNotFound);
+            throw new McpProtocolException("Resource not found: " + path, McpErrorCode.ResourceNotFound);
         if (providers.Count > 1)
         {
-            throw new McpException(
+            throw new McpProtocolException(
                 $"Multiple resource providers own scheme '{uri.Scheme}'.",
                 McpErrorCode.InternalError);
         }
@@ -86,7 +87,7 @@ internal static class McpResourceSet
         }
         catch (ToolException ex)
         {
-            throw new McpException(ex.Message, McpErrorCode.ResourceNotFound);
+            throw new McpProtocolException(ex.Message, McpErrorCode.ResourceNotFound);
         }
     }
 
@@ -102,7 +103,7 @@ internal static class McpResourceSet
         {
             Uri = blob.Uri,
             MimeType = blob.MimeType,
-            Blob = blob.Blob
+            Blob = System.Text.Encoding.UTF8.GetBytes(blob.Blob)
         },
         _ => throw new InvalidOperationException(
             $"Unsupported resource content type '{content.GetType().Name}'.")

@@ -47,7 +47,7 @@ public abstract class McpServer : Resource, IEnabledResource
                 ? (await connected.ListToolsAsync(cancellationToken: cancellationToken)).Select(tool => tool.ProtocolTool).ToArray()
                 : Array.Empty<Tool>();
             var newResources = connected.ServerCapabilities.Resources is not null
-                ? (await connected.ListResourcesAsync(cancellationToken)).Select(resource => resource.ProtocolResource).ToArray()
+                ? (await connected.ListResourcesAsync(cancellationToken: cancellationToken)).Select(resource => resource.ProtocolResource).ToArray()
                 : Array.Empty<McpResource>();
             // A cancellation that arrives after the listings finish still aborts here, before any
             // state is published, so the catch disposes the fresh client.
@@ -117,7 +117,7 @@ public abstract class McpServer : Resource, IEnabledResource
             throw new ToolException("MCP server '" + Name + "' is not connected.");
 
         OnActivity();
-        return await current.ReadResourceAsync(uri, ct);
+        return await current.ReadResourceAsync(uri, cancellationToken: ct);
     }
 
     /// <summary>Calls a tool on the MCP server and converts its result to content blocks.</summary>
@@ -184,7 +184,7 @@ public abstract class McpServer : Resource, IEnabledResource
         if (context.IterationContext.Session.Model?.InputModalities.HasFlag(ModelModalities.Image) != true)
             return null;
 
-        ContentBlock.Image viewable = new(block.MimeType ?? "", block.Data ?? "");
+        ContentBlock.Image viewable = new(block.MimeType ?? "", System.Text.Encoding.UTF8.GetString(block.Data.Span));
         // Blocks with an unsupported media type or empty data are rejected, so missing values
         // turned into empty strings above are never sent on.
         return viewable is { IsSupportedMediaType: true, Base64Data.Length: > 0} ? viewable : null;

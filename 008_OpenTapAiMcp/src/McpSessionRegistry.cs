@@ -86,7 +86,7 @@ namespace OpenTap.Ai.Mcp
         }
 
         /// <summary>Snapshot of all running OpenTAP sessions that this process can see.</summary>
-        public List<(int PID, Session Session)> ListSessions()
+        public List<(int Pid, Session Session)> ListSessions()
         {
             using (lockObj.EnterScope())
                 return sessions.Select(kvp => (kvp.Key, kvp.Value)).ToList();

@@ -5,6 +5,8 @@ using ModelContextProtocol.Protocol;
 using ModelContextProtocol.Server;
 using Microsoft.Extensions.Logging;
 using OpenTap.Cli;
+using McpResource = ModelContextProtocol.Protocol.Resource;
+using McpSdkServer = ModelContextProtocol.Server.McpServer;
 
 namespace OpenTap.Ai.Mcp;
 
@@ -107,12 +109,13 @@ public class McpStartAction : ICliAction
     }
 
     /// <summary>
-    /// A fresh set of launcher instances is created on every call. Only derived types that can be
-    /// instantiated are included.
+    /// A fresh set of launcher instances is created on every call, each bound to this command
+    /// line's arguments. Only derived types that can be instantiated are included.
     /// </summary>
     static List<IMcpSessionLauncher> CreateLaunchers() => TypeData.GetDerivedTypes<IMcpSessionLauncher>()
         .Where(type => type.CanCreateInstance)
         .Select(type => (IMcpSessionLauncher)type.CreateInstance())
+        .Select(launcher => { CommandLineBinder.Bind(launcher, Environment.GetCommandLineArgs().Skip(1)); return launcher; })
         .ToList();
 
     static IMcpSessionLauncher FindLauncher(string type)
@@ -153,11 +156,11 @@ public class McpStartAction : ICliAction
         using (transport == McpForwardTransport.Stdio ? new ConsoleLogSuppression() : null)
         {
             List<ModelContextProtocol.Protocol.Tool> localTools;
-            IList<Resource> localResources;
+            IList<McpResource> localResources;
             // Local tools and resources are listed before any session exists, so the client sees a
             // tool list without waiting for a launch. The tool set and its context are disposed
             // once the lists are captured.
-            using (var toolSet = new McpToolSet(includeContextFree: true))
+            using (var toolSet = new McpToolSet(contextFreeHost: true))
             {
                 using var context = new OpenTap.Ai.Models.SessionContext(Environment.CurrentDirectory);
                 localTools = await toolSet.ListAsync(context, cancellationToken);
@@ -166,8 +169,8 @@ public class McpStartAction : ICliAction
             }
 
             ForwardedMcpSession? session = new(McpSessionRegistry.Current, launcher.Name, localTools,
-                ct => LaunchAsync(launcher, ct), resources: localResources, connectSession: ConnectAsync,
-                cancellationToken: cancellationToken);
+                ct => LaunchAsync(launcher, ct), attached: null, resources: localResources, connect: ConnectAsync,
+                lifetime: cancellationToken);
             try { await ServeRoutedAsync(launcher.Name, session, localTools, transport, cancellationToken); }
             finally { if (session is not null) await session.DisposeAsync(); }
         }
@@ -201,7 +204,7 @@ public class McpStartAction : ICliAction
         }
 
         ForwardedMcpSession? headless = new(McpSessionRegistry.Current, launcher.Name, tools, ct => LaunchAsync(launcher, ct),
-            connectSession: ConnectAsync, cancellationToken: ct);
+            attached: null, connect: ConnectAsync, lifetime: ct);
         try
         {
             await headless.StartAsync(ct);
@@ -215,7 +218,7 @@ public class McpStartAction : ICliAction
     {
         ListResourcesHandler = async (_, ct) => await session.ListResourcesAsync(ct),
         ReadResourceHandler = async (request, ct) => await session.ReadResourceAsync(
-            request.Params?.Uri ?? throw new McpException("Resource URI is required.", McpErrorCode.InvalidParams), ct),
+            request.Params?.Uri ?? throw new McpProtocolException("Resource URI is required.", McpErrorCode.InvalidParams), ct),
         ListToolsHandler = async (_, ct) => new() { Tools = await session.ListToolsAsync(ct) },
         CallToolHandler = async (request, ct) =>
         {
@@ -327,7 +330,7 @@ public class McpStartAction : ICliAction
             var serverTransport = new StdioServerTransport(options);
             try
             {
-                var server = McpServer.Create(serverTransport, options);
+                var server = McpSdkServer.Create(serverTransport, options);
                 try
                 {
                     // The server is disposed before its transport, in the reverse order of

@@ -6,7 +6,7 @@ namespace OpenTap.Ai.Mcp;
 /// <summary>Exposes every tool on every configured MCP server.</summary>
 [Display("mcp", "Exposes tools from configured MCP servers.")]
 [ContextFree]
-public class McpToolProvider : IToolProvider, ISkillProvider, IResourceProvider
+public class McpToolProvider : IToolProvider, ISkillProvider, IResourceProvider, IDisposable
 {
     private readonly McpConnectionManager connections = new();
 
@@ -28,7 +28,7 @@ public class McpToolProvider : IToolProvider, ISkillProvider, IResourceProvider
         _ = context;
         // The first path segment is the escaped server name, so approval is requested per server.
         var serverName = Uri.UnescapeDataString(uri.AbsolutePath.TrimStart('/').Split('/')[0]);
-        return McpPermission.For(serverName);
+        return McpPermission.For(serverName, ToolPermissionLevel.Read);
     }
 
     /// <summary>Maximum time allowed to wait for an MCP server to connect and answer discovery requests.</summary>
@@ -94,7 +94,7 @@ public class McpToolProvider : IToolProvider, ISkillProvider, IResourceProvider
         return [.. result.Contents.Select(content => content switch
         {
             ModelContextProtocol.Protocol.TextResourceContents text => (ResourceContent)new TextResourceContent(uri.AbsoluteUri, text.Text, text.MimeType ?? "text/plain"),
-            ModelContextProtocol.Protocol.BlobResourceContents blob => new BlobResourceContent(uri.AbsoluteUri, blob.Blob, blob.MimeType ?? "application/octet-stream"),
+            ModelContextProtocol.Protocol.BlobResourceContents blob => new BlobResourceContent(uri.AbsoluteUri, System.Text.Encoding.UTF8.GetString(blob.Blob.Span), blob.MimeType ?? "application/octet-stream"),
             _ => throw new ToolException($"Unsupported MCP resource content '{content.GetType().Name}'.")
         })];
     }
@@ -195,7 +195,7 @@ public class McpToolProvider : IToolProvider, ISkillProvider, IResourceProvider
             // Tool names are prefixed with the server name, so the same tool name on two servers
             // stays distinct, for example a server named git with a tool named status becomes
             // git_status.
-            var description = new ToolDefinition(server.Name + "_" + tool.Name,
+            var description = new ToolDefinition(ToolName.Normalize(server.Name + "_" + tool.Name),
                 string.IsNullOrWhiteSpace(tool.Description) ? tool.Name : tool.Description,
                 tool.InputSchema);
             var permission = McpToolAnnotations.ToPermissionLevel(tool.Annotations);
