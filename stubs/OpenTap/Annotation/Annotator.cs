@@ -120,7 +120,7 @@ static class Annotator
         : IAvailableValuesAnnotation, IAvailableValuesAnnotationProxy
     {
         public IEnumerable AvailableValues => attribute == null
-            ? Enum.GetValues(type)
+            ? Enum.GetValues(type).Cast<object>().Distinct().ToArray() // aliases name one value once
             : PropertyValue(owner.Source, attribute.PropertyName) as IEnumerable ?? Array.Empty<object>();
 
         IEnumerable<AnnotationCollection> IAvailableValuesAnnotationProxy.AvailableValues =>
