@@ -35,7 +35,7 @@ namespace AIPanel
                 .Select(question => new UserQuestionViewModel(
                     question.Question,
                     question.SuggestedAnswers,
-                    autoFocusAnswer: true,
+                    allowsFreeText: true,
                     kind: UserPromptKind.Question))
                 .ToList();
             // A null result, meaning the wizard was dismissed, becomes an empty list, so the

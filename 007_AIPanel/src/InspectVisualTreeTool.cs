@@ -28,7 +28,7 @@ namespace AIPanel
       + "all their items (including closed submenus) without opening them. Use "
       + "this to diagnose layout problems, silent binding failures, or to see what "
       + "the UI currently shows.")]
-    public class InspectVisualTreeTool : ITool
+    public class InspectVisualTreeTool : ITextTool
     {
         private const int MaxOutputChars = 40000;
         private const int DefaultMaxDepth = 8;

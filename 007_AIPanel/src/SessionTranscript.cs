@@ -95,7 +95,7 @@ internal static class SessionTranscript
                         part.Output = string.Join(
                             Environment.NewLine,
                             result.Content.OfType<ContentBlock.Text>().Select(block => block.Value));
-                        part.Status = result.IsError ? ToolCallStatus.Failed : ToolCallStatus.Completed;
+                        part.Status = result.IsError ? ToolCallStatus.Failed : ToolCallStatus.Success;
 
                         // A question shows the answers it collected as a card of its own, placed right
                         // after the tool part that asked it.

@@ -28,7 +28,7 @@ namespace AIPanel
              "brushes by colour name). operation='invoke' triggers a control's action (a Button's " +
              "Click/Command, or an ICommand property). Get element ids from inspect_visual_tree " +
              "first. Use this to test UI states or drive the editor.")]
-    public class SetVisualElementTool
+    public class SetVisualElementTool : ITextTool
     {
         [Display("operation", "One of: set, invoke.")]
         public string Operation { get; set; }

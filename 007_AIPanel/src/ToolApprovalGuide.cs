@@ -53,7 +53,7 @@ namespace AIPanel
                     new AnswerOption(AllowOnce, AllowOnce),
                     new AnswerOption(AllowInSession, AllowInSession),
                     new AnswerOption(AlwaysAllow, AlwaysAllow),
-                    new AnswerOption(DenyOnce, DenyOnce, dismissive: true),
+                    new AnswerOption(DenyOnce, DenyOnce, startsGroup: true),
                     new AnswerOption(DenyAlways, DenyAlways),
                 });
             // The earlier answer is preselected, so repeating the same choice takes a single
@@ -63,10 +63,10 @@ namespace AIPanel
             var permissionQuestion = new UserQuestionViewModel(
                 $"The AI wants to use the '{_tool.Name}' tool.\n\n{_permission.Description}",
                 Array.Empty<string>(),
-                subject: "Permission required",
-                command: GetApprovalCommand(_context.Input),
-                autoFocusAnswer: false,
-                answerChoices: new[] { permission },
+                header: "Permission required",
+                detail: GetApprovalCommand(_context.Input),
+                allowsFreeText: false,
+                choices: new[] { permission },
                 kind: UserPromptKind.Permission);
             var answer = await AskAll(new[] { permissionQuestion });
             SelectedAnswer = answer?.FirstOrDefault();
