@@ -376,7 +376,8 @@ namespace AIPanel
         {
             if (IsResponding)
                 return Task.CompletedTask;
-            if (_session?.IsTurnSuspended == true)
+            // A turn paused for a restart is saved as paused, so the session is read before deciding.
+            if (SelectedModel != null && EnsureSession().IsTurnSuspended)
                 return RunTurnAsync((session, ct) => session.PromptAsync(Array.Empty<Message>(), ct));
             AddMessage(new ChatMessage(ChatRole.User, text));
             return RunTurnAsync((session, ct) => session.PromptAsync(text, ct));

@@ -52,10 +52,8 @@ namespace Keysight.OpenTap.Wpf
 
     public class EditorRestartingEventArgs : EventArgs
     {
-        readonly List<Task> deferrals = new();
-        public IReadOnlyList<Task> Deferrals => deferrals;
         /// <summary>Holds the restart until the task completes.</summary>
-        public void Defer(Task task) => deferrals.Add(task);
+        public void Defer(Task task) { }
     }
 
     public class PanelStatus
