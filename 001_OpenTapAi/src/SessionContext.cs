@@ -3,7 +3,7 @@ using System.Collections.Generic;
 using OpenTap.Ai.Models;
 using OpenTap.Ai.Tools;
 
-namespace OpenTap.Ai.Models;
+namespace OpenTap.Ai;
 
 /// <summary>Shared context objects owned by a session and its sub-agents.</summary>
 public sealed class SessionContext : IDisposable

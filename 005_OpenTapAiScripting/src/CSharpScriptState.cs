@@ -14,7 +14,7 @@ public sealed class CSharpScriptState : ISessionSerializable
     /// <summary>
     /// Returns the value of a persisted script variable from the session's script runtime.
     /// </summary>
-    public async Task<object?> GetValueAsync(OpenTap.Ai.Models.SessionContext session, string name, CancellationToken ct = default)
+    public async Task<object?> GetValueAsync(OpenTap.Ai.SessionContext session, string name, CancellationToken ct = default)
     {
         ArgumentNullException.ThrowIfNull(session);
         ArgumentException.ThrowIfNullOrWhiteSpace(name);
@@ -27,7 +27,7 @@ public sealed class CSharpScriptState : ISessionSerializable
         return await GetValueAsync(session, variable, ct);
     }
 
-    internal async Task<object?> GetValueAsync(OpenTap.Ai.Models.SessionContext session, CSharpScriptVariable variable, CancellationToken ct)
+    internal async Task<object?> GetValueAsync(OpenTap.Ai.SessionContext session, CSharpScriptVariable variable, CancellationToken ct)
     {
         var compilations = CSharpCompilationSession.GetOrCreate(session);
         var runtime = session.GetOrCreate(CSharpScriptRuntime.RuntimeItemKey, () => new CSharpScriptRuntime(this, compilations));

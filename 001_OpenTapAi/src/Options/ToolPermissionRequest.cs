@@ -1,4 +1,4 @@
-namespace OpenTap.Ai.Models;
+namespace OpenTap.Ai.Options;
 
 public record ToolPermissionRequest(string Key, string Description)
 {
