@@ -3,7 +3,6 @@ using System.Collections.ObjectModel;
 using System.ComponentModel;
 using System.Linq;
 using System.Reactive.Disposables;
-using System.Reactive.Disposables.Fluent;
 using System.Reactive.Linq;
 using System.Threading;
 using System.Threading.Tasks;
@@ -232,7 +231,7 @@ namespace Keysight.SmartInstaller.ViewModels
             Activator = new ViewModelActivator();
 
             // Only the install page's Completed event marks the wizard finished; until it fires,
-            // Exit asks for confirmation.
+            // Exit asks for confirmation. A failed install shows the Failed page.
             var installPage = Pages.FirstOrDefault(x => x is InstallViewModel) as InstallViewModel;
 
             if (installPage != null)
@@ -241,6 +240,8 @@ namespace Keysight.SmartInstaller.ViewModels
                 {    
                     IsFinished = true;
                     _installSucceeded = succeeded;
+                    if (!succeeded && Pages.OfType<FailedViewModel>().FirstOrDefault() is { } failedPage)
+                        CurrentPage = failedPage;
                 };
             }
 

@@ -4,7 +4,6 @@ using System.IO;
 using System.Linq;
 using System.Reactive;
 using System.Reactive.Disposables;
-using System.Reactive.Disposables.Fluent;
 using System.Windows.Input;
 using Avalonia;
 using Avalonia.Controls;
@@ -28,7 +27,7 @@ public class DestinationViewModel : PageViewModelBase
     private string? _installationPath;
     private bool _isCleanInstallation;
 
-    public override bool CanNavigateNext {get;} = true;
+    public override bool CanNavigateNext => true;
     public override bool CanNavigatePrevious {get;} = true;
 
     public ICommand SelectDestinationCommand { get; }

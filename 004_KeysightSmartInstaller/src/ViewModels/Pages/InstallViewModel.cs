@@ -3,7 +3,6 @@ using System.Collections.ObjectModel;
 using System.IO;
 using System.Reactive;
 using System.Reactive.Disposables;
-using System.Reactive.Disposables.Fluent;
 using System.Text;
 using System.Threading.Tasks;
 using System.Windows.Input;
@@ -12,6 +11,7 @@ using Avalonia.Controls;
 using Avalonia.Controls.ApplicationLifetimes;
 using Avalonia.Input.Platform;
 using Avalonia.Logging;
+using Avalonia.Threading;
 using Keysight.SmartInstaller.Components;
 using Keysight.SmartInstaller.Models;
 using Keysight.SmartInstaller.PlatformInstallers;
@@ -28,6 +28,7 @@ public class InstallViewModel : PageViewModelBase
 {
     private readonly InstallationContext _context;
     private readonly bool _uninstalling;
+    private readonly InstallService _installService;
 
     private string? _status;
     private string? _title;
@@ -108,6 +109,53 @@ public class InstallViewModel : PageViewModelBase
     }
 
     public Models.Manifest.LaunchOnExit? LaunchOnExit { get; set; }
+
+    public InstallViewModel(InstallationContext context, ILogSink log, InstallService installService)
+    {
+        _context = context;
+        _uninstalling = context.InstallConfiguration.IsUninstall;
+        _installService = installService;
+        Log = log;
+        LaunchOnExit = context.Installer.LaunchOnExit;
+        SelectedMessages = new ObservableCollection<LogMessage>();
+        CopyCommand = ReactiveCommand.CreateFromTask(CopyToClipboardAsync);
+        Title = $"{PageName}ing {context.Installer.Name}";
+        // The job starts when the page is shown.
+        this.WhenActivated((CompositeDisposable _) => { RunAsync(); });
+    }
+
+    /// <summary>
+    /// Runs the job off the UI thread, brings its log lines to the UI thread, then records the result
+    /// and raises Completed.
+    /// </summary>
+    public async Task RunAsync()
+    {
+        State = ProgressState.Indeterminate;
+        Status = $"{PageName}ing...";
+        try
+        {
+            await Task.Run(() => _installService.Run(m => Dispatcher.UIThread.Post(() => AddLogMessage(m))));
+            Success();
+        }
+        catch (Exception e)
+        {
+            Fail(e);
+        }
+
+        Completed?.Invoke(this, State == ProgressState.Success);
+    }
+
+    private void AddLogMessage(LogMessage message)
+    {
+        if (message.IsHeader)
+            LogHeader(message.Message);
+        else if (message.LogLevel == LogEventLevel.Error)
+            LogError(message.Message);
+        else if (message.LogLevel == LogEventLevel.Warning)
+            LogWarning(message.Message);
+        else
+            LogInfo(message.Message);
+    }
 
     /// <summary>
     /// Shows the message, opens the .NET 10 download page, then ends the process with exit code 0.

@@ -11,7 +11,6 @@ using System;
 using System.Linq;
 using System.Collections.Generic;
 using System.Reactive.Disposables;
-using System.Reactive.Disposables.Fluent;
 using System.Reactive.Linq;
 using System.Text.RegularExpressions;
 using ReactiveUI;

@@ -1,0 +1,8 @@
+namespace Keysight.SmartInstaller.Models;
+
+public enum ProgressState
+{
+    Indeterminate,
+    Success,
+    Failed
+}
