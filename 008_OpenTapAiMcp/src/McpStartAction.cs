@@ -162,7 +162,7 @@ public class McpStartAction : ICliAction
             // once the lists are captured.
             using (var toolSet = new McpToolSet(contextFreeHost: true))
             {
-                using var context = new OpenTap.Ai.Models.SessionContext(Environment.CurrentDirectory);
+                using var context = new OpenTap.Ai.SessionContext(Environment.CurrentDirectory);
                 localTools = await toolSet.ListAsync(context, cancellationToken);
                 var providerSet = await toolSet.CreateIterationAsync(context, cancellationToken);
                 localResources = (await McpResourceSet.ListAsync(providerSet, cancellationToken)).Resources;
