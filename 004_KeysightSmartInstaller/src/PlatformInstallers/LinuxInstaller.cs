@@ -419,6 +419,7 @@ Categories=Development
 StartupWMClass={Path.GetFileNameWithoutExtension(shortcut.Executable)}
 Terminal=false
 """;
+            Directory.CreateDirectory(Path.GetDirectoryName(GetShortcutInstallPath(shortcut))!);
             File.WriteAllText(GetShortcutInstallPath(shortcut), approaveShortcut);
             
             // Handle file associations
