@@ -60,15 +60,16 @@ public static class PluginManager
     static Type[] LoadInstalledTypes()
     {
         var assemblies = new List<Assembly> { typeof(PluginManager).Assembly };
-        foreach (var file in Directory.GetFiles(GetOpenTapAssemblyDirectory(), "*.dll"))
+        foreach (var file in Directory.GetFiles(GetOpenTapAssemblyDirectory(), "*.dll", SearchOption.AllDirectories))
         {
             try
             {
                 if (!ReferencesOpenTap(file)) continue;
                 var name = AssemblyName.GetAssemblyName(file);
+                if (assemblies.Any(a => a.GetName().Name == name.Name)) continue; // the first copy found wins
                 var asm = AppDomain.CurrentDomain.GetAssemblies().FirstOrDefault(a => AssemblyName.ReferenceMatchesDefinition(a.GetName(), name))
                     ?? Assembly.LoadFrom(file);
-                if (!assemblies.Contains(asm)) assemblies.Add(asm);
+                assemblies.Add(asm);
             }
             catch (Exception) { } // native or unloadable files are not plug-in assemblies
         }
