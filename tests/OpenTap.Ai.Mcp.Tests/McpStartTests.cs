@@ -48,7 +48,7 @@ public class McpStartTests
     }
 
     [Fact]
-    public async Task HttpServesTheSameToolsAtThePrintedUrl()
+    public async Task HttpServesTheSameToolsAndAnAttachedForwarderRelaunchesItWhenGone()
     {
         var info = new ProcessStartInfo(Tap, ["mcp", "start", "standalone", "--transport", "http"]) { RedirectStandardOutput = true };
         using var process = Process.Start(info)!;
@@ -60,6 +60,13 @@ public class McpStartTests
             await using var client = await McpClient.CreateAsync(new HttpClientTransport(new() { Endpoint = new Uri(url!) }));
             Assert.Contains("bash", (await client.ListToolsAsync()).Select(tool => tool.Name));
             Assert.Contains("hi there", Text(await client.CallToolAsync("bash", Args(("command", "echo hi there")))));
+
+            // A forwarder attached by name relaunches the session when the one it attached to is gone.
+            await using var forwarder = await McpClient.CreateAsync(new StdioClientTransport(new() { Command = Tap, Arguments = ["mcp", "start", "standalone"] }));
+            Assert.Contains("before", Text(await forwarder.CallToolAsync("bash", Args(("command", "echo before")))));
+            process.Kill(true);
+            process.WaitForExit();
+            Assert.Contains("after", Text(await forwarder.CallToolAsync("bash", Args(("command", "echo after")))));
         }
         finally { process.Kill(true); }
     }
