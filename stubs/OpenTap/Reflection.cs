@@ -159,7 +159,7 @@ public class MemberData : IMemberData
 
     public PropertyInfo Property { get; }
     public string Name => Property.Name;
-    public IEnumerable<object> Attributes => Property.GetCustomAttributes(true);
+    public IEnumerable<object> Attributes => Attribute.GetCustomAttributes(Property, true);
     public ITypeData DeclaringType => TypeData.FromType(Property.DeclaringType!);
     public ITypeData TypeDescriptor => TypeData.FromType(Property.PropertyType);
     public bool Writable => Property.SetMethod is { IsPublic: true };
