@@ -12,7 +12,8 @@ art=${ARTIFACTS:-/tmp/art-payload}
 cp "$here/Files/manifest.json" "$here/Files/License.pdf" "$out/"
 
 build() { # project folder: builds it into $art/out/<folder>
-  dotnet build "$root/$1" --artifacts-path "$art" -o "$art/out/$(basename "$1" .csproj)" -v q -nologo >&2
+  # Libraries copy their NuGet dependencies too, so that each package carries them.
+  dotnet build "$root/$1" --artifacts-path "$art" -o "$art/out/$(basename "$1" .csproj)" -p:CopyLocalLockFileAssemblies=true -v q -nologo >&2
 }
 
 # pack NAME VERSION FOLDER [EXCLUDE-FOLDER]: zips FOLDER's files (less those EXCLUDE-FOLDER holds,
