@@ -865,6 +865,7 @@ public class AgentSession : IDisposable
                 return;
             }
 
+            context.ReportExecutionStarted?.Invoke();
             context.Result = await matched.InvokeAsync(context, ct);
             // Tools returning text that starts with "Error:" are treated as failed even if they
             // did not flag it.

@@ -32,6 +32,7 @@ public class AgentSessionTests(ModelServerFixture servers)
         await session.PromptAsync(NoteCall, CancellationToken.None);
 
         Assert.Equal(1, asked);
+        Assert.Contains(events, e => e is AgentEvent.ToolExecutionStarted { Name: "note" });
         Assert.Contains(events, e => e is AgentEvent.ToolOutput { Name: "note", IsError: false });
         Assert.Equal("The tool returned: \"noted hihi\"", string.Concat(events.OfType<AgentEvent.AssistantText>().Select(e => e.Text)));
         Assert.IsType<AgentEvent.TurnComplete>(events[^1]);
