@@ -29,9 +29,6 @@ namespace AIPanel
 
         public bool ShowsOnlyLastCall => _showsOnlyLastCall;
 
-        /// <summary>The other calls of the message, counted on the block that carries the toggle.</summary>
-        public int HiddenCount => _hiddenCount;
-
         public bool HasToggle => _toggle != null;
 
         public string ToggleText => _showsOnlyLastCall
