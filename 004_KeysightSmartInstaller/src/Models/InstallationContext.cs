@@ -23,7 +23,7 @@ public class InstallationContext
         config.Quiet = arguments.ContainsKey("quiet");
         config.Verbose = arguments.ContainsKey("verbose");
         config.IsUninstall = arguments.ContainsKey("uninstall");
-        // An uninstall removes the folder; Next on its options page needs this set.
+        // An uninstall removes the folder (Uninstall reads Clean); quiet mode has no options page to set it.
         config.Clean = config.IsUninstall;
         config.InstallerPath = arguments.Value("installer-path") ?? Environment.ProcessPath ?? "";
         if (arguments.Value("bitness") is { } bitness)
