@@ -39,18 +39,17 @@ public class RuleTests
     }
 
     [Fact]
-    public void SettingsDocumentRejectsAnInvalidItemValueAndSavesAValidOne()
+    public void SettingsDocumentRejectsAValueItsRulesRefuseAndSavesAValidOne()
     {
-        var group = new AnnotatedSettingsGroup(TypeData.FromType(typeof(ModelProviders)));
-        var item = AnnotatedSettingsUiModel.AddItem(group, new AnnotatedSettingsItemType(TypeData.FromType(typeof(CustomModelProvider))));
+        var document = AnnotatedSettingsUiModel.Open(new AnnotatedSettingsGroup(TypeData.FromType(typeof(AiSettings))));
         try
         {
-            var document = AnnotatedSettingsUiModel.OpenItem(group, item);
-            Assert.Contains("absolute HTTP", document.SetValue(document.FindRow("Base URL"), "nope"));
-            Assert.Null(document.SetValue(document.FindRow("Base URL"), "http://127.0.0.1:9/v1"));
-            Assert.Contains("http://127.0.0.1:9/v1", File.ReadAllText(Path.Combine(ComponentSettings.SettingsDirectory, "ModelProviders.xml")));
+            Assert.Null(document.SetValue(document.FindRow("Auto Compaction Threshold"), "True"));
+            Assert.Contains("between 1 and 100", document.SetValue(document.FindRow("Auto Compaction Threshold.Value"), "150"));
+            Assert.Null(document.SetValue(document.FindRow("Auto Compaction Threshold.Value"), "55"));
+            Assert.Contains("55", File.ReadAllText(Path.Combine(ComponentSettings.SettingsDirectory, "AiSettings.xml")));
         }
-        finally { AnnotatedSettingsUiModel.RemoveItem(group, item); }
+        finally { document.SetValue(document.FindRow("Auto Compaction Threshold"), "False"); }
     }
 
     [Fact]

@@ -141,8 +141,8 @@ namespace OpenTap.Ai.Cli.Settings
             Group = group;
             Item = item;
             _settings = settings;
-            // With no explicit target, the settings object itself is annotated. Saving always uses
-            // the settings object, even when a different target is edited.
+            // With no explicit target, the settings object itself is annotated. Validation and
+            // saving always use the settings object, even when a different target is edited.
             _target = target ?? settings;
             _root = AnnotationCollection.Annotate(_target);
             Rows = AnnotatedSettingsUiModel.BuildRows(_root);
@@ -321,9 +321,10 @@ namespace OpenTap.Ai.Cli.Settings
         private string Validate()
         {
             // Only rules that fail and have a non-blank message are reported, joined with "; ".
-            // The settings object and the edited target (e.g. a list item) are both checked;
-            // objects that are not validating objects always pass.
-            var messages = new[] { _settings, _target }.Distinct().OfType<IValidatingObject>().SelectMany(v => v.Rules).Where(r => !r.IsValid()).Select(r => r.ErrorMessage).Where(m => !string.IsNullOrWhiteSpace(m)).ToList();
+            // Settings that are not validating objects always pass.
+            if (!(_settings is IValidatingObject validating))
+                return null;
+            var messages = validating.Rules.Where(r => !r.IsValid()).Select(r => r.ErrorMessage).Where(m => !string.IsNullOrWhiteSpace(m)).ToList();
             return messages.Count == 0 ? null : string.Join("; ", messages);
         }
 
