@@ -18,7 +18,7 @@ internal static class McpToolAnnotations
             ReadOnlyHint = false,
             IdempotentHint = false,
         },
-        ToolPermissionLevel.Command => new()
+        ToolPermissionLevel.Command or ToolPermissionLevel.AlwaysAsk => new()
         {
             DestructiveHint = true,
             OpenWorldHint = true,
