@@ -89,7 +89,7 @@ public sealed class FlatPanel : IComponent
                 // spaces before the width is measured.
                 titleLine = TextMeasure.ExpandTabs(titleLine.ReplaceLineEndings(" "));
                 if (TextMeasure.VisibleWidth(titleLine) > contentWidth)
-                    titleLine = TextMeasure.TruncateToWidth(titleLine, contentWidth - 1) + "…\u001B[0m";
+                    titleLine = TextMeasure.TruncateToWidth(titleLine, contentWidth - 1, resetStyle: false) + "…\u001B[0m";
                 rows.Add(FrameLine(titleLine, contentWidth, width, style));
             }
         }
