@@ -22,14 +22,12 @@ public class CommandLineArgumentAttribute : Attribute
     public bool Visible { get; set; } = true;
 }
 
-/// <summary>Binds a property to a positional argument, in Order.</summary>
+/// <summary>Binds a property to a positional argument, in declaration order.</summary>
 [AttributeUsage(AttributeTargets.Property)]
 public class UnnamedCommandLineArgumentAttribute : Attribute
 {
     public UnnamedCommandLineArgumentAttribute(string Name) => this.Name = Name;
     public string Name { get; }
-    public int Order { get; set; }
-    public bool Required { get; set; }
     public string? Description { get; set; }
 }
 
@@ -38,7 +36,7 @@ public static class CommandLineBinder
 {
     /// <summary>
     /// `--name value`, `--name=value`, `-s value` and bool flags bind named properties; other arguments bind the
-    /// unnamed ones by Order (a list property takes the rest). An option the target doesn't declare is skipped with
+    /// unnamed ones in declaration order (a list property takes the rest). An option the target doesn't declare is skipped with
     /// its value, as are positional arguments beyond the declared ones. A value that doesn't convert throws.
     /// </summary>
     public static void Bind(object target, IEnumerable<string> args)
@@ -46,7 +44,7 @@ public static class CommandLineBinder
         var properties = target.GetType().GetProperties(BindingFlags.Public | BindingFlags.Instance).Where(p => p.CanWrite).ToList();
         var named = properties.Select(p => (Property: p, Attr: p.GetCustomAttribute<CommandLineArgumentAttribute>())).Where(x => x.Attr != null).ToList();
         var positional = properties.Select(p => (Property: p, Attr: p.GetCustomAttribute<UnnamedCommandLineArgumentAttribute>()))
-            .Where(x => x.Attr != null).OrderBy(x => x.Attr!.Order).Select(x => x.Property).ToList();
+            .Where(x => x.Attr != null).Select(x => x.Property).ToList();
         var collected = new Dictionary<PropertyInfo, List<string>>();
         var rest = args.ToList();
         for (int i = 0, next = 0; i < rest.Count; i++)

@@ -7,15 +7,13 @@ namespace OpenTap.Diagnostic
     /// <summary>One logged message.</summary>
     public struct Event
     {
-        public Event(long durationNs, int eventType, string message, string source, long timestamp)
+        public Event(int eventType, string message, string source)
         {
-            DurationNS = durationNs; EventType = eventType; Message = message; Source = source; Timestamp = timestamp;
+            EventType = eventType; Message = message; Source = source;
         }
-        public long DurationNS { get; set; }
         public int EventType { get; set; }
         public string Message { get; set; }
         public string Source { get; set; }
-        public long Timestamp { get; set; }
     }
 
     public interface ILogListener
@@ -35,8 +33,8 @@ namespace OpenTap
         internal TraceSource(string name) => Name = name;
         public string Name { get; }
 
-        internal void Write(LogEventType type, string message, long durationNs = 0) =>
-            Session.Current.Dispatch(new Event(durationNs, (int)type, message, Name, DateTime.Now.Ticks));
+        internal void Write(LogEventType type, string message) =>
+            Session.Current.Dispatch(new Event((int)type, message, Name));
     }
 
     public static class Log
@@ -59,14 +57,11 @@ namespace OpenTap
         public static void Warning(this TraceSource source, string message, params object[] args) => source.Write(LogEventType.Warning, Format(message, args));
         public static void Error(this TraceSource source, string message, params object[] args) => source.Write(LogEventType.Error, Format(message, args));
 
-        public static void Debug(this TraceSource source, Stopwatch timer, string message, params object[] args) => source.Write(LogEventType.Debug, Format(timer, message, args), timer.Elapsed.Ticks * 100);
-        public static void Info(this TraceSource source, Stopwatch timer, string message, params object[] args) => source.Write(LogEventType.Information, Format(timer, message, args), timer.Elapsed.Ticks * 100);
-        public static void Warning(this TraceSource source, Stopwatch timer, string message, params object[] args) => source.Write(LogEventType.Warning, Format(timer, message, args), timer.Elapsed.Ticks * 100);
-        public static void Error(this TraceSource source, Stopwatch timer, string message, params object[] args) => source.Write(LogEventType.Error, Format(timer, message, args), timer.Elapsed.Ticks * 100);
+        public static void Debug(this TraceSource source, Stopwatch timer, string message, params object[] args) => source.Write(LogEventType.Debug, Format(timer, message, args));
+        public static void Info(this TraceSource source, Stopwatch timer, string message, params object[] args) => source.Write(LogEventType.Information, Format(timer, message, args));
+        public static void Warning(this TraceSource source, Stopwatch timer, string message, params object[] args) => source.Write(LogEventType.Warning, Format(timer, message, args));
 
         public static void Debug(this TraceSource source, Exception exception) => source.Write(LogEventType.Debug, exception.ToString());
-        public static void Error(this TraceSource source, Exception exception) => source.Write(LogEventType.Error, exception.Message);
-        public static void Warning(this TraceSource source, Exception exception) => source.Write(LogEventType.Warning, exception.Message);
     }
 
     /// <summary>Base class for listeners that handle the logged events.</summary>
@@ -84,22 +79,19 @@ namespace OpenTap
         void ILogListener.EventsLogged(IEnumerable<Event> events) => TraceEvents(events);
     }
 
-    /// <summary>Writes log messages to the console, Debug messages only when verbose.</summary>
+    /// <summary>Writes log messages but Debug ones to the console.</summary>
     public class ConsoleTraceListener : TraceListener
     {
-        public ConsoleTraceListener(bool verbose = false) => Verbose = verbose;
-        public bool Verbose { get; set; }
-
         public override void TraceEvent(string source, LogEventType eventType, int id, string message)
         {
-            if (eventType == LogEventType.Debug && !Verbose) return;
+            if (eventType == LogEventType.Debug) return;
             var text = eventType switch
             {
                 LogEventType.Error => "Error: " + message,
                 LogEventType.Warning => "Warning: " + message,
                 _ => message,
             };
-            lock (this) Console.WriteLine(Verbose ? $"{source,-16}: {text}" : text);
+            lock (this) Console.WriteLine(text);
         }
 
         public override void Flush() => Console.Out.Flush();

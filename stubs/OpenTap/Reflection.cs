@@ -20,7 +20,6 @@ public interface ITypeData : IReflectionData
 {
     ITypeData? BaseType { get; }
     IEnumerable<IMemberData> GetMembers();
-    IMemberData? GetMember(string name);
     object CreateInstance(object[] arguments);
     bool CanCreateInstance { get; }
 }
@@ -133,8 +132,6 @@ public class TypeData : ITypeData
         .GroupBy(p => p.Name).Select(g => g.First()) // a `new` property hides the base one
         .Select(p => (IMemberData)MemberData.Create(p));
 
-    public IMemberData? GetMember(string name) => GetMembers().FirstOrDefault(m => m.Name == name);
-
     public static TypeData FromType(Type type) => cache.GetOrAdd(type, t => new TypeData(t));
 
     public static TypeData GetTypeData(object obj) => FromType(obj.GetType());
@@ -191,8 +188,6 @@ public static class ReflectionDataExtensions
     public static bool DescendsTo(this ITypeData type, Type baseType) => type.DescendsTo(TypeData.FromType(baseType));
 
     public static object CreateInstance(this ITypeData type) => type.CreateInstance(Array.Empty<object>());
-
-    public static ITypeData AsTypeData(this Type type) => TypeData.FromType(type);
 
     /// <summary>The element type of an array or IEnumerable&lt;T&gt;; null when it is not a sequence.</summary>
     public static Type? GetEnumerableElementType(this Type type)

@@ -83,10 +83,8 @@ public abstract class Resource : ValidatingObject, IResource
     public virtual void Open() => IsConnected = true;
     public virtual void Close() => IsConnected = false;
 
-    public event EventHandler? ActivityStateChanged;
-
-    /// <summary>Tells listeners that the resource is in use.</summary>
-    public void OnActivity() => ActivityStateChanged?.Invoke(this, EventArgs.Empty);
+    /// <summary>Tells that the resource is in use (nothing here listens).</summary>
+    public void OnActivity() { }
 
     public override string ToString() => Name;
 }

@@ -66,14 +66,11 @@ public class Session : IDisposable
     Session(Session? parent, SessionOptions options)
     {
         this.parent = parent;
-        Options = options;
         if (parent == null || options.HasFlag(SessionOptions.RedirectLogging)) listeners = new();
         if (parent == null || options.HasFlag(SessionOptions.OverlayComponentSettings)) Settings = new();
     }
 
     public static Session Current => current.Value ?? root;
-    public SessionOptions Options { get; }
-    public Guid Id { get; } = Guid.NewGuid();
 
     public static Session Create(SessionOptions options = SessionOptions.OverlayComponentSettings | SessionOptions.RedirectLogging)
     {

@@ -29,7 +29,3 @@ public static class UserInput
 
     public static void NotifyChanged(object obj, string property) => (GetInterface() as IUserInterface)?.NotifyChanged(obj, property);
 }
-
-/// <summary>Marks the member that submits a user-input request.</summary>
-[AttributeUsage(AttributeTargets.Property)]
-public class SubmitAttribute : Attribute { }
