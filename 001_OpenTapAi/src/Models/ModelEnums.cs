@@ -15,7 +15,6 @@ public enum FileMediaType
 [Flags]
 public enum ModelModalities
 {
-    None = 0,
     Text = 1,
     Image = 2,
     File = 4,

@@ -80,7 +80,7 @@ public static class ToolName
 /// <summary>A failure reported back to the model as the tool's error text.</summary>
 public class ToolException : Exception
 {
-    public ToolException(string message, Exception? innerException = null) : base(message, innerException)
+    public ToolException(string message) : base(message)
     {
     }
 }
