@@ -37,7 +37,7 @@ public interface IValidatingObject : INotifyPropertyChanged
     ValidationRuleCollection Rules { get; }
 }
 
-public abstract class ValidatingObject : IValidatingObject, IDataErrorInfo
+public abstract class ValidatingObject : IValidatingObject
 {
     [XmlIgnore, Browsable(false)]
     public ValidationRuleCollection Rules { get; } = new();
@@ -46,12 +46,6 @@ public abstract class ValidatingObject : IValidatingObject, IDataErrorInfo
 
     public void OnPropertyChanged([CallerMemberName] string propertyName = "") =>
         PropertyChanged?.Invoke(this, new PropertyChangedEventArgs(propertyName));
-
-    [XmlIgnore, Browsable(false)]
-    public string Error => string.Join(Environment.NewLine, Rules.Where(r => !r.IsValid()).Select(r => r.ErrorMessage).Distinct());
-
-    string IDataErrorInfo.this[string columnName] =>
-        string.Join(Environment.NewLine, Rules.Where(r => r.PropertyName == columnName && !r.IsValid()).Select(r => r.ErrorMessage));
 }
 
 public interface IResource : ITapPlugin, INotifyPropertyChanged

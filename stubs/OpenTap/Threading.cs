@@ -3,7 +3,7 @@ using OpenTap.Diagnostic;
 
 namespace OpenTap;
 
-public enum TapThreadStatus { Queued, Running, Completed, HierarchyCompleted }
+public enum TapThreadStatus { Queued, Running, HierarchyCompleted }
 
 /// <summary>A thread whose abort token is linked to the thread that started it.</summary>
 public class TapThread
