@@ -62,13 +62,6 @@ public abstract class ComponentSettings : ValidatingObject, ITapPlugin
         Directory.CreateDirectory(SettingsDirectory);
         XmlSettingsSerializer.Write(GetType().Name, this, GetType()).Save(FilePath(GetType()));
     }
-
-    /// <summary>Forgets the loaded instance, so the next use loads the file again.</summary>
-    public void Invalidate()
-    {
-        var cache = Session.Current.SettingsCache;
-        lock (cache) cache.Remove(GetType());
-    }
 }
 
 public abstract class ComponentSettings<T> : ComponentSettings where T : ComponentSettings
